@@ -10,7 +10,6 @@ using UnityEngine;
 
 namespace BepInEx;
 
-[AttributeUsage(AttributeTargets.Class)]
 public class BepInPlugin : Attribute
 {
     public BepInPlugin(string GUID, string Name, string Version) => (this.GUID, this.Name) = (GUID, Name);
@@ -19,7 +18,6 @@ public class BepInPlugin : Attribute
     public string Name { get; }
 }
 
-[AttributeUsage(AttributeTargets.Class)]
 public class BepInDependency : Attribute
 {
     public BepInDependency(string DependencyGUID) { }

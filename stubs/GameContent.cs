@@ -21,7 +21,6 @@ public static class GameContent
             valuable.volumeType = type;
             valuable.valuePreset = ScriptableObject.CreateInstance<Value>();
             (valuable.valuePreset.valueMin, valuable.valuePreset.valueMax) = (value, value * 2f);
-            valuable.durabilityPreset = ScriptableObject.CreateInstance<Durability>();
             valuable.physAttributePreset = ScriptableObject.CreateInstance<PhysAttribute>();
             valuable.audioPreset = audio;
             go.AddComponent<PhysGrabObject>();

@@ -1,6 +1,5 @@
 // Stand-in for the parts of Unity (UnityEngine) that PiggyBank, the example and the tests call; the engine can't be
-// had here. Game objects, components and the transform hierarchy live in memory; the host drives Awake, Start and
-// Update through SendMessage, and sets Time.frameCount and the key pressed in this frame.
+// had here. Objects live in memory; the host drives Awake, Start and Update through SendMessage.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -212,7 +211,7 @@ public class AudioClip : Object { }
 
 public class Shader : Object
 {
-    private readonly string[] properties;
+    internal readonly string[] properties;
 
     public Shader(string name, params string[] properties) => (this.name, this.properties) = (name, properties);
 
@@ -224,18 +223,16 @@ public class Shader : Object
 public class Material : Object
 {
     private readonly Dictionary<string, object> values = new();
-    private readonly HashSet<string> keywords = new();
 
     public Material(Shader shader) => this.shader = shader;
 
     public Shader shader { get; }
-    public bool HasProperty(string name) => Enumerable.Range(0, shader.GetPropertyCount()).Any(i => shader.GetPropertyName(i) == name);
+    public bool HasProperty(string name) => shader.properties.Contains(name);
     public void SetTexture(string name, Texture value) => values[name] = value;
     public Texture GetTexture(string name) => values.GetValueOrDefault(name) as Texture;
     public void SetColor(string name, Color value) => values[name] = value;
     public void SetFloat(string name, float value) => values[name] = value;
-    public void EnableKeyword(string keyword) => keywords.Add(keyword);
-    public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+    public void EnableKeyword(string keyword) { }    // shader variants: there are none here
 }
 
 /// <summary>A bundle here is a text file: its first line names the format, then one asset a line,

@@ -10,8 +10,7 @@ using Object = UnityEngine.Object;
 
 namespace PiggyBank.Tests;
 
-/// <summary>The stand-in game, with the plug-in loaded as BepInEx loads it and the run manager woken; the
-/// plug-in's state is static, so every test shares it.</summary>
+// The stand-in game with the plug-in loaded and the run manager woken, shared: the plug-in's state is static.
 internal static class Host
 {
     internal static readonly StringWriter Log = new();
@@ -33,7 +32,6 @@ internal static class Host
             Object.DestroyImmediate(v.gameObject);
     }
 
-    /// <summary>Clears the valuables lying around, then spawns a piggy bank worth the value.</summary>
     internal static PhysGrabObjectImpactDetector SpawnPiggy(float value)
     {
         Clear();
