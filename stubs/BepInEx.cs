@@ -39,12 +39,11 @@ public abstract class BaseUnityPlugin : MonoBehaviour
 public static class Chainloader
 {
     /// <summary>Creates the DLL's plug-in class on a new game object and wakes it.</summary>
-    public static BaseUnityPlugin LoadPlugin(string path)
+    public static void LoadPlugin(string path)
     {
         var type = Assembly.LoadFrom(path).GetTypes().First(t => t.IsSubclassOf(typeof(BaseUnityPlugin)) && t.IsDefined(typeof(BepInPlugin)));
         var manager = new GameObject("BepInEx_Manager");
-        var plugin = (BaseUnityPlugin)manager.AddComponent(type);
+        manager.AddComponent(type);
         manager.SendMessage("Awake");
-        return plugin;
     }
 }
