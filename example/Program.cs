@@ -13,19 +13,19 @@ using Random = UnityEngine.Random;
 Random.InitState(7);
 var game = GameContent.Build();
 
-Console.WriteLine("== J1: BepInEx loads the plug-in");
+Console.WriteLine("== BepInEx loads the plug-in");
 Chainloader.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "PiggyBank.dll"));
 
-Console.WriteLine("\n== J2: the run manager wakes");
+Console.WriteLine("\n== The run manager wakes");
 game.SendMessage("Awake");
 
-Console.WriteLine("\n== J3: the valuable director sets up the level's spawns");
+Console.WriteLine("\n== The valuable director sets up the level's spawns");
 game.GetComponent<ValuableDirector>().SetupHost();
 var presets = LevelGenerator.Instance.Level.ValuablePresets;
 foreach (var preset in presets)
     Console.WriteLine($"{preset.name}: the piggy bank stands {preset.small.Count(IsPiggy)} times among {preset.small.Count} small valuables");
 
-Console.WriteLine("\n== J4: a piggy bank spawns and is hit");
+Console.WriteLine("\n== A piggy bank spawns and is hit");
 Time.frameCount = 1;
 var piggy = Valuables.SpawnValuable(presets.SelectMany(p => p.small).First(IsPiggy), new Vector3(4f, 1f, 2f), Quaternion.identity);
 piggy.SendMessage("Start");
@@ -38,7 +38,7 @@ Time.frameCount = 2;
 detector.BreakRPC(400f, piggy.transform.position, detector.breakLevelHeavy, true);
 Console.WriteLine($"Heavy break: still whole: {piggy != null}");
 
-Console.WriteLine("\n== J5: the smash");
+Console.WriteLine("\n== The smash");
 var coins = Object.FindObjectsOfType<ValuableObject>().Where(v => v.name.StartsWith("Piggy Bank Coin")).ToArray();
 foreach (var coin in coins)
 {
@@ -48,7 +48,7 @@ foreach (var coin in coins)
 Console.WriteLine($"{coins.Length} coins, ${coins.Sum(c => c.dollarValueCurrent)} in all");
 Console.WriteLine($"Enemies sent to investigate {EnemyDirector.instance.investigatePoint} within {EnemyDirector.instance.investigateRadius} m");
 
-Console.WriteLine("\n== J6: the host presses F8 (the DebugKey that BepInEx/config/PiggyBank.cfg sets)");
+Console.WriteLine("\n== The host presses F8 (the DebugKey that BepInEx/config/PiggyBank.cfg sets)");
 Time.frameCount = 3;
 Input.keyDown = KeyCode.F8;
 PlayerController.instance.gameObject.SendMessage("Update");

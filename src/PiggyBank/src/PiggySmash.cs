@@ -34,10 +34,10 @@ internal static class BreakPatch
         var pig = __instance.GetComponent<PiggyBankObject>();
         if (pig == null)
             return;
-        var value = pig.Valuable;
-        if (value == null)
+        var valuable = pig.Valuable;
+        if (valuable == null)
             return;
-        pig.valueBeforeHit = value.dollarValueCurrent;
+        pig.valueBeforeHit = valuable.dollarValueCurrent;
         pig.hitFrame = Time.frameCount;
     }
 
