@@ -121,9 +121,8 @@ internal static class PiggyBuilder
         go.transform.localScale = Vector3.one;
 
         var valuable = go.GetComponent<ValuableObject>();
-        var donorMat = FirstMaterial(go);
         var mesh = AssetLoader.Mesh("piggy");
-        var mat = BuildMaterial(donorMat, "piggy", "PiggyBank Ceramic", 0.35f, 0.75f);
+        var mat = BuildMaterial(FirstMaterial(go), "piggy", "PiggyBank Ceramic", 0.35f, 0.75f);
 
         float scale = Plugin.PiggyScale.Value;
         ReplaceVisual(go, mesh, mat, scale);
@@ -273,7 +272,6 @@ internal static class PiggyBuilder
     {
         var collider = go.GetComponentsInChildren<Collider>(true)
             .Where(c => !c.isTrigger)
-            .ToArray()
             .OfType<BoxCollider>()
             .FirstOrDefault();
         if (collider == null)
@@ -284,7 +282,7 @@ internal static class PiggyBuilder
             if (other == collider)
                 continue;
             bool staleHolder = other.gameObject != go && other.transform.childCount == 0 && other.GetComponents<Component>().Length <= 2;
-            UnityEngine.Object.DestroyImmediate(staleHolder ? (UnityEngine.Object)other.gameObject : other);
+            UnityEngine.Object.DestroyImmediate(staleHolder ? other.gameObject : other);
         }
 
         if (collider.gameObject != go)
